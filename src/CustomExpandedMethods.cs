@@ -1,0 +1,16 @@
+using System;
+
+public static class CustomExpandedMethods
+{
+    public static int TimeToUnix(this DateTime time)
+    {
+        TimeSpan t = time - new DateTime(1970, 1, 1);
+
+        return (int)t.TotalSeconds;
+    }
+
+    public static DateTime UnixToTime(this int unix)
+    {
+        return new DateTime(1970, 1, 1) + new TimeSpan(0, 0, unix);
+    }
+}
