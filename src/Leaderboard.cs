@@ -305,12 +305,12 @@ public class Leaderboard : IEnumerable<Leaderboard.Node>
         return (l + r) / 2 + 1;
     }
 
-    IEnumerator<Node> IEnumerable<Node>.GetEnumerator()
+    public IEnumerator<Node> GetEnumerator()
     {
         return ((IEnumerable<Node>)listSortedByRatting).GetEnumerator();
     }
 
-    public IEnumerator GetEnumerator()
+    IEnumerator IEnumerable.GetEnumerator()
     {
         return listSortedByRatting.GetEnumerator();
     }

@@ -154,7 +154,7 @@ public class Server : MonoBehaviour
                             UserData user = new UserData();
                             string password = "p_" + UsersDatabase.GenerateCode(20);
                             string nickname = "Guest_" + UsersDatabase.GenerateCode(8);
-                            var response = await RequestAsync("https://ipwhois.app/json/" + address);
+                            var response = await RequestAsync((Environment.GetEnvironmentVariable("IPWHOIS_URL") ?? "https://ipwhois.app/json/") + address);
                             var data = JsonConvert.DeserializeObject<IP_Info>(response);
                             CountryCode countryCode;
                             Enum.TryParse<CountryCode>(data.country_code, out countryCode);
@@ -844,7 +844,7 @@ public class Server : MonoBehaviour
         return false;
     }
 
-    internal static string GenerateCode()
+    internal static string GenerateCode(int length = 12)
     {
         StringBuilder sb = new StringBuilder();
         int ires;
@@ -856,7 +856,7 @@ public class Server : MonoBehaviour
                 rng.GetBytes(randomBytes);
                 return min + (int)(BitConverter.ToUInt32(randomBytes, 0) % (uint)(max - min));
             }
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < length; i++)
             {
                 ires = Range(0, 3);
                 switch (ires)

@@ -1,0 +1,6 @@
+public enum FailedMessage : byte
+{
+    WrongPassword,
+    WrongLogin,
+    RepeatedLogin
+}

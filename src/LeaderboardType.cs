@@ -1,0 +1,7 @@
+public enum LeaderboardType : byte
+{
+    Daily,
+    Weakly,
+    Seasonly,
+    AllTime
+}

@@ -1,0 +1,9 @@
+public enum ProviderType : byte
+{
+    Auto,
+    Guest,
+    Login,
+    Register,
+    Facebook,
+    Google
+}
