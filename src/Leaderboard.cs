@@ -120,14 +120,14 @@ public class Leaderboard : IEnumerable<Leaderboard.Node>
             if (node == null) return;
 
             Node currNode = First;
-            while (true)
+            while (currNode != null)
             {
-                if (currNode.value.ratting >= node.value.ratting)
+                if (currNode != node && currNode.value.ratting >= node.value.ratting)
                     break;
 
                 currNode = currNode.next;
             }
-            currNode = currNode.previous;
+            currNode = currNode != null ? currNode.previous : Last;
 
             if (node == currNode) return;
 
