@@ -48,7 +48,6 @@ namespace UnityEngine
 
         public void Frame()
         {
-            SynchronizationContext.SetSynchronizationContext(this);
             int count;
             lock (posted)
             {
@@ -73,7 +72,6 @@ namespace UnityEngine
 
         void Call(string message)
         {
-            SynchronizationContext.SetSynchronizationContext(this);
             foreach (MonoBehaviour component in components)
             {
                 MethodInfo method = component.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
@@ -82,8 +80,13 @@ namespace UnityEngine
             }
         }
 
-        static void Invoke(Action action)
+        /// <summary>
+        /// Runs the action with this runner as the thread's SynchronizationContext, and logs its exception.
+        /// </summary>
+        void Invoke(Action action)
         {
+            SynchronizationContext previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(this);
             try
             {
                 action();
@@ -91,6 +94,10 @@ namespace UnityEngine
             catch (Exception e)
             {
                 Debug.LogError(e is TargetInvocationException ? e.InnerException : e);
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
             }
         }
     }
