@@ -62,7 +62,7 @@ public class FeedbackData
         ret.AddRange(BitConverter.GetBytes(UserID));
         ret.AddRange(BitConverter.GetBytes(Star));
 
-        byte[] msg = System.Text.Encoding.UTF8.GetBytes(Message);
+        byte[] msg = Message.GetUTF8Bytes(252);
         ret.AddRange(BitConverter.GetBytes(msg.Length));
         ret.AddRange(msg);
         ret.AddRange(new byte[252 - msg.Length]);

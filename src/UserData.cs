@@ -125,7 +125,7 @@ public class UserData
 
     static void WriteString(List<byte> ret, string text)
     {
-        byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
+        byte[] bytes = text.GetUTF8Bytes(60);
         ret.AddRange(BitConverter.GetBytes(bytes.Length));
         ret.AddRange(bytes);
         ret.AddRange(new byte[60 - bytes.Length]);

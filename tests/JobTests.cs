@@ -89,6 +89,7 @@ public class JobTests
         Client client = server.Connect();
         Assert.Equal(FailedMessage.WrongPassword, (FailedMessage)client.Request(ReceiveMessageType.Login, ProviderType.Auto, guest.User.ID, "wrong").Expect(ServerMessageType.FailedRequest).Byte());
         Assert.Equal(guest.User.Nickname, client.Request(ReceiveMessageType.Login, ProviderType.Auto, guest.User.ID, guest.User.Password).Expect(ServerMessageType.Login).User().Nickname);
+        Assert.Equal(guest.User.ID, server.Connect().Request(ReceiveMessageType.Login, ProviderType.Auto, guest.User.ID, guest.User.Password).Expect(ServerMessageType.Login).User().ID);
     }
 
     [Fact]
@@ -102,6 +103,9 @@ public class JobTests
 
         Client other = server.Guest();
         Assert.Equal(FailedMessage.RepeatedLogin, (FailedMessage)other.Request(ReceiveMessageType.Login, ProviderType.Register, other.User.ID, "Copy", login, "x").Expect(ServerMessageType.FailedRequest).Byte());
+        other.Send(ReceiveMessageType.Login, ProviderType.Register, client.User.ID, "Copy", login + "x", "x");
+        Assert.Null(other.Receive(5));
+        Assert.Equal(new string('Я', 30), other.Request(ReceiveMessageType.Login, ProviderType.Register, other.User.ID, new string('Я', 31), login + "y", "x").Expect(ServerMessageType.Login).User().Nickname);
     }
 
     [Fact]
@@ -113,9 +117,22 @@ public class JobTests
         owner.Disconnect();
 
         Client client = server.Guest();
+        client.User.Stats.KillCount = 1;
+        client.Send(ReceiveMessageType.UpdateUser, client.User.Serialize());
         Assert.Equal(FailedMessage.WrongLogin, (FailedMessage)client.Request(ReceiveMessageType.Login, ProviderType.Login, login, "wrong").Expect(ServerMessageType.FailedRequest).Byte());
         Assert.Equal(owner.User.ID, client.Request(ReceiveMessageType.Login, ProviderType.Login, login, "pass").Expect(ServerMessageType.Login).User().ID);
         Assert.Null(UsersDatabase.FindUser(client.User.ID));
+
+        Reply board = client.Request(ReceiveMessageType.GetLeaderboard, LeaderboardType.AllTime).Expect(ServerMessageType.GetLeaderboard);
+        board.Byte();
+        board.Long();
+        for (int count = board.Int(); count > 0; count--)
+        {
+            Assert.NotEqual(client.User.ID, board.Long());
+            board.Int();
+            board.String();
+            board.Byte();
+        }
     }
 
     [Theory]
@@ -138,6 +155,9 @@ public class JobTests
     public void FreeCoinsAtMostOnceAnHour()
     {
         Client client = server.Guest();
+        Client other = server.Guest();
+        other.Send(ReceiveMessageType.GetFreeCoin, client.User.ID);
+        Assert.Null(other.Receive(5));
         Assert.Equal(10, client.Request(ReceiveMessageType.GetFreeCoin, client.User.ID).Expect(ServerMessageType.GetFreeCoin).User().Coin);
         Assert.Equal(10, client.Request(ReceiveMessageType.GetFreeCoin, client.User.ID).Expect(ServerMessageType.GetFreeCoin).User().Coin);
         Assert.Equal(10, UsersDatabase.FindUser(client.User.ID).Coin);
@@ -164,9 +184,13 @@ public class JobTests
     public void FriendshipOfferAcceptRejectAndRemove()
     {
         Client a = server.Guest(), b = server.Guest(), c = server.Guest();
+        c.Send(ReceiveMessageType.FriendshipOffer, a.User.ID, b.User.ID);
+        Assert.Null(b.Receive(5));
         a.Send(ReceiveMessageType.FriendshipOffer, a.User.ID, b.User.ID);
         Assert.Equal(a.User.ID, b.Receive().Expect(ServerMessageType.FriendshipOffer).Long());
         Assert.Equal(new[] { -a.User.ID }, UsersDatabase.FindUser(b.User.ID).Friends);
+        c.Send(ReceiveMessageType.FriendshipAccept, b.User.ID, a.User.ID);
+        Assert.Null(a.Receive(5));
 
         b.Send(ReceiveMessageType.FriendshipAccept, b.User.ID, a.User.ID);
         Assert.Equal(b.User.ID, a.Receive().Expect(ServerMessageType.FriendshipAccept).Long());
@@ -176,10 +200,15 @@ public class JobTests
 
         c.Send(ReceiveMessageType.FriendshipOffer, c.User.ID, a.User.ID);
         a.Receive().Expect(ServerMessageType.FriendshipOffer);
+        b.Send(ReceiveMessageType.FriendshipReject, a.User.ID, c.User.ID);
+        Assert.Null(a.Receive(5));
+        Assert.Contains(-c.User.ID, UsersDatabase.FindUser(a.User.ID).Friends);
         a.Send(ReceiveMessageType.FriendshipReject, a.User.ID, c.User.ID);
         Assert.Null(a.Receive(5));
         Assert.Equal(new[] { b.User.ID }, UsersDatabase.FindUser(a.User.ID).Friends);
 
+        c.Send(ReceiveMessageType.RemoveFriend, a.User.ID, b.User.ID);
+        Assert.Null(a.Receive(5));
         a.Send(ReceiveMessageType.RemoveFriend, a.User.ID, b.User.ID);
         Assert.Equal(b.User.ID, a.Receive().Expect(ServerMessageType.RemoveFriend).Long());
         Assert.Equal(a.User.ID, b.Receive().Expect(ServerMessageType.RemoveFriend).Long());
@@ -215,6 +244,10 @@ public class JobTests
         client.User.Stats.KillCount = 8;
         client.Send(ReceiveMessageType.UpdateUser, client.User.Serialize());
         Assert.Null(client.Receive(5));
+        client.User.Level = 9;
+        Client other = server.Guest();
+        other.Send(ReceiveMessageType.UpdateUser, client.User.Serialize());
+        Assert.Null(other.Receive(5));
 
         Assert.Equal(4, UsersDatabase.FindUser(client.User.ID).Level);
         foreach (Leaderboard leaderboard in new[] { LeaderboardsDatabase.DailyLeaderboard, LeaderboardsDatabase.WeeklyLeaderboard, LeaderboardsDatabase.SeasonlyLeaderboard, LeaderboardsDatabase.AllTimeLeaderboard })
@@ -258,6 +291,10 @@ public class JobTests
         FeedbackData feedback = FeedbacksDatabase.FindFeedback(id);
         Assert.Equal((client.User.ID, 5, "Great game", DateTime.Now.Date), (feedback.UserID, feedback.Star, feedback.Message, feedback.Date.Date));
         Assert.Equal(client.User.Nickname, feedback.User.Nickname);
+
+        client.Send(ReceiveMessageType.SendFeedback, 1, "a" + new string('я', 130));
+        Assert.Null(client.Receive(5));
+        Assert.Equal("a" + new string('я', 125), FeedbacksDatabase.FindFeedback(id + 1).Message);
     }
 
     [Fact]

@@ -219,7 +219,7 @@ public class Server : MonoBehaviour
                             long userid = BitConverter.ToInt64(buffer, index);
                             index += 8;
                             UserData user = UsersDatabase.FindUser(userid);
-                            if (user != null)
+                            if (user != null && CheckUser(host, connection, userid))
                             {
                                 int size = BitConverter.ToInt32(buffer, index);
                                 index += 4;
@@ -373,7 +373,7 @@ public class Server : MonoBehaviour
                     Debug.Log(userid);
                     var user = UsersDatabase.FindUser(userid);
                     Debug.Log(user);
-                    if (user != null)
+                    if (user != null && CheckUser(host, connection, userid))
                     {
                         int index = 0;
                         sendBuffer[index++] = (byte)ServerMessageType.GetFreeCoin;
@@ -426,7 +426,7 @@ public class Server : MonoBehaviour
                     long destUserID = BitConverter.ToInt64(buffer, 9);
                     var sourceUser = UsersDatabase.FindUser(sourceUserID);
                     var destUser = UsersDatabase.FindUser(destUserID);
-                    if (sourceUser != null && destUser != null && sourceUser.Friends.Count < UserData.MaxFriendsCount && destUser.Friends.Count < UserData.MaxFriendsCount && sourceUserID != destUserID)
+                    if (sourceUser != null && destUser != null && CheckUser(host, connection, sourceUserID) && sourceUser.Friends.Count < UserData.MaxFriendsCount && destUser.Friends.Count < UserData.MaxFriendsCount && sourceUserID != destUserID)
                     {
                         if (!(sourceUser.Friends.Contains(destUserID) || destUser.Friends.Contains(-sourceUserID)))
                         {
@@ -451,7 +451,7 @@ public class Server : MonoBehaviour
                     long destUserID = BitConverter.ToInt64(buffer, 9);
                     var sourceUser = UsersDatabase.FindUser(sourceUserID);
                     var destUser = UsersDatabase.FindUser(destUserID);
-                    if (sourceUser != null && destUser != null && sourceUser.Friends.Contains(-destUserID) && destUser.Friends.Count < UserData.MaxFriendsCount)
+                    if (sourceUser != null && destUser != null && CheckUser(host, connection, sourceUserID) && sourceUser.Friends.Contains(-destUserID) && destUser.Friends.Count < UserData.MaxFriendsCount)
                     {
                         sourceUser.Friends.Remove(-destUserID);
                         sourceUser.Friends.Add(destUserID);
@@ -488,7 +488,7 @@ public class Server : MonoBehaviour
                     var user = UsersDatabase.FindUser(userid);
                     var friend = UsersDatabase.FindUser(friendID);
 
-                    if (user != null)
+                    if (user != null && CheckUser(host, connection, userid))
                     {
                         user.Friends.Remove(-friendID);
                         UsersDatabase.UpdateUser(user);
@@ -503,7 +503,7 @@ public class Server : MonoBehaviour
                     var user = UsersDatabase.FindUser(userid);
                     var friend = UsersDatabase.FindUser(friendID);
 
-                    if (user != null && friend != null)
+                    if (user != null && friend != null && CheckUser(host, connection, userid))
                     {
                         user.Friends.Remove(friendID);
                         friend.Friends.Remove(userid);
@@ -535,7 +535,7 @@ public class Server : MonoBehaviour
                 {
                     var tmp= UserData.Deserialize(buffer, 1);
                     UserData user = UsersDatabase.FindUser(tmp.ID);
-                    if (user != null)
+                    if (user != null && CheckUser(host, connection, tmp.ID))
                     {
                         LeaderboardsDatabase.AddRatting(tmp.ID, tmp.Stats.KillCount - user.Stats.KillCount);
                         UsersDatabase.UpdateUser(tmp);
@@ -607,6 +607,7 @@ public class Server : MonoBehaviour
                             {
                                 if (counter < 1) return;
                                 UserData user = UsersDatabase.FindUser(leaderboardNode.UserID);
+                                if (user == null) continue;
                                 index = CopyBuffer(BitConverter.GetBytes(user.ID), sendBuffer, index);
                                 index = CopyBuffer(BitConverter.GetBytes(leaderboardNode.ratting), sendBuffer, index);
                                 var bytes = Encoding.UTF8.GetBytes(user.Nickname);
@@ -615,6 +616,7 @@ public class Server : MonoBehaviour
                                 sendBuffer[index++] = (byte)user.CountryCode;
                                 counter--;
                             }
+                            CopyBuffer(BitConverter.GetBytes(Mathf.Min(leaderboard.Count, 50) - counter), sendBuffer, 10);
                         }
                     }
                 }
@@ -705,6 +707,10 @@ public class Server : MonoBehaviour
         if (onlineUsers.ContainsKey(conid))
         {
             Logout(onlineUsers[conid]);
+        }
+        if (Listeners.ContainsKey(user.ID))
+        {
+            Logout(user.ID);
         }
         //Send Friend Login to friends
         if (user != null)
@@ -842,6 +848,11 @@ public class Server : MonoBehaviour
                 min = mid + 1;
         }
         return false;
+    }
+    static bool CheckUser(int host, int con, long userid)
+    {
+        var onlineUsers = OnlineUsers[host];
+        return onlineUsers.ContainsKey(con) && onlineUsers[con] == userid;
     }
 
     internal static string GenerateCode(int length = 12)
