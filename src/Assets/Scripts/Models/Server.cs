@@ -21,9 +21,9 @@ public class Server : MonoBehaviour
 
     static byte[] buffer = new byte[65535];
     static byte[] sendBuffer = new byte[65535];
-    public static System.Collections.Generic.Dictionary<long, (int, int, string)> Listeners = new System.Collections.Generic.Dictionary<long, (int, int, string)>();//UserID ( HostID , ConnectionID )
-    public static System.Collections.Generic.Dictionary<int, System.Collections.Generic.Dictionary<int, long>> OnlineUsers = new System.Collections.Generic.Dictionary<int, System.Collections.Generic.Dictionary<int, long>>();//HostID ( ConnectionID , UserID )
-    public static System.Collections.Generic.Dictionary<int,System.Collections.Generic.List<int>> CheckedConnections = new System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<int>>();
+    public static Dictionary<long, (int, int, string)> Listeners = new Dictionary<long, (int, int, string)>();//UserID ( HostID , ConnectionID )
+    public static Dictionary<int, Dictionary<int, long>> OnlineUsers = new Dictionary<int, Dictionary<int, long>>();//HostID ( ConnectionID , UserID )
+    public static Dictionary<int,List<int>> CheckedConnections = new Dictionary<int, List<int>>();
 
     [ContextMenu("Change Version")]
     public void ChangeVersion()
