@@ -21,7 +21,7 @@ public class Server : MonoBehaviour
 
     static byte[] buffer = new byte[65535];
     static byte[] sendBuffer = new byte[65535];
-    public static Dictionary<long, (int, int, string)> Listeners = new Dictionary<long, (int, int, string)>();//UserID ( HostID , ConnectionID )
+    public static Dictionary<long, (int, int, string)> Listeners = new Dictionary<long, (int, int, string)>();//UserID ( HostID , ConnectionID , Scene )
     public static Dictionary<int, Dictionary<int, long>> OnlineUsers = new Dictionary<int, Dictionary<int, long>>();//HostID ( ConnectionID , UserID )
     public static Dictionary<int,List<int>> CheckedConnections = new Dictionary<int, List<int>>();
 
@@ -533,12 +533,12 @@ public class Server : MonoBehaviour
                 break;
             case ReceiveMessageType.UpdateUser:
                 {
-                    var tmp= UserData.Deserialize(buffer, 1);
-                    UserData user = UsersDatabase.FindUser(tmp.ID);
-                    if (user != null && CheckUser(host, connection, tmp.ID))
+                    var updatedUser = UserData.Deserialize(buffer, 1);
+                    UserData user = UsersDatabase.FindUser(updatedUser.ID);
+                    if (user != null && CheckUser(host, connection, updatedUser.ID))
                     {
-                        LeaderboardsDatabase.AddRatting(tmp.ID, tmp.Stats.KillCount - user.Stats.KillCount);
-                        UsersDatabase.UpdateUser(tmp);
+                        LeaderboardsDatabase.AddRatting(updatedUser.ID, updatedUser.Stats.KillCount - user.Stats.KillCount);
+                        UsersDatabase.UpdateUser(updatedUser);
                     }
                 }
                 break;
@@ -552,10 +552,10 @@ public class Server : MonoBehaviour
                         sendBuffer[index++] = (byte)ServerMessageType.GetUserInfo;
 
                         var isOnline = Listeners.ContainsKey(userid);
-                        string szImage = "";
-                        if (isOnline) szImage = Listeners[userid].Item3;
+                        string scene = "";
+                        if (isOnline) scene = Listeners[userid].Item3;
                         sendBuffer[index++] = Convert.ToByte(isOnline);
-                        var bytes = Encoding.UTF8.GetBytes(szImage);
+                        var bytes = Encoding.UTF8.GetBytes(scene);
                         index = CopyBuffer(BitConverter.GetBytes(bytes.Length), sendBuffer, index);
                         index = CopyBuffer(bytes, sendBuffer, index);
                         user.Login = "";
@@ -785,11 +785,11 @@ public class Server : MonoBehaviour
     {
         if (Listeners.ContainsKey(user.ID))
         {
-            var user2 = Listeners[user.ID];
+            var listener = Listeners[user.ID];
             int index = 0;
             sendBuffer[index++] = (byte)ServerMessageType.UpdateUser;
             index = CopyBuffer(user.Serialize(), sendBuffer, index);
-            Send(sendBuffer, index, user2.Item1, user2.Item2, ReliableChannel);
+            Send(sendBuffer, index, listener.Item1, listener.Item2, ReliableChannel);
         }
     }
 
