@@ -69,7 +69,7 @@ public class Server : MonoBehaviour
                 case NetworkEventType.DataEvent:
                     if (buffer[0] != 117)
                     {
-                        if(buffer[0] != 1)
+                        if(buffer[0] != (byte)ReceiveMessageType.Login)
                             Debug.Log($"Data: {(ReceiveMessageType)buffer[0]}");
                         ExecuteRequest((ReceiveMessageType)(buffer[0]), host, conid);
                     }
@@ -602,7 +602,7 @@ public class Server : MonoBehaviour
                             }
                             index = 10;
                             int counter = Mathf.Min(leaderboard.Count, 50);
-                            index = CopyBuffer(BitConverter.GetBytes((counter)), sendBuffer, index);
+                            index = CopyBuffer(BitConverter.GetBytes(counter), sendBuffer, index);
                             foreach (var leaderboardNode in leaderboard)
                             {
                                 if (counter < 1) return;
@@ -804,10 +804,8 @@ public class Server : MonoBehaviour
     }
     public async Task<string> RequestAsync(string url)
     {
-        var response = (HttpWebResponse)(await WebRequest.Create(url).GetResponseAsync());
-        var response_stream = response.GetResponseStream();
-        string text = new StreamReader(response_stream, Encoding.UTF8).ReadToEnd();
-        return text;
+        var response = await WebRequest.Create(url).GetResponseAsync();
+        return new StreamReader(response.GetResponseStream(), Encoding.UTF8).ReadToEnd();
     }
     public static void AddCheckedConnection(int host, int con)
     {
